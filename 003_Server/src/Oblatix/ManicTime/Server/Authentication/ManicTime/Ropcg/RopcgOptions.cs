@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg;
+
+public class RopcgOptions
+{
+    public string TokenPath { get; set; }
+}

@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+
+namespace Oblatix.ManicTime.Server
+{
+    public static class EnumerableExtensions
+    {
+        public static bool IsNullOrEmpty<T>([System.Diagnostics.CodeAnalysis.NotNullWhen(false)]
+        this IList<T>? collection)
+        {
+            return collection == null || collection.Count == 0;
+        }
+    }
+}
