@@ -40,7 +40,7 @@ namespace Oblatix.ManicTime.Server.Users
             if ((user != null) && !user.Deleted)
             {
                 user = await _userDatabase.SaveAsync(user.Delete(),cancellationToken).ConfigureAwait(false);
-                await RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
+                await RemoveAllUserReferences(user, cancellationToken).ConfigureAwait(false);
             }
         }
         private async Task DeleteUserTimelinesAsync(int userId, CancellationToken cancellationToken)

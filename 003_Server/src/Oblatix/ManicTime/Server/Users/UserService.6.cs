@@ -67,7 +67,7 @@ namespace Oblatix.ManicTime.Server.Users
 			foreach ( var user in users )
 			{
 				if ( user.Deleted )
-					await RemoveAllUserReferencesAsync ( user, cancellationToken ).ConfigureAwait (false);
+					await RemoveAllUserReferences ( user, cancellationToken ).ConfigureAwait (false);
 			}
 		}
 

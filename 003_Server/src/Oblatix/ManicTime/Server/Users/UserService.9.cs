@@ -135,17 +135,5 @@ namespace Oblatix.ManicTime.Server.Users
                     user.UserKey), cancellationToken).ConfigureAwait(false);
             }
         }
-
-        /// <summary>Asynchronously updates username and display name properties from active directory groups.</summary>
-        public async Task UpdateNamesFromActiveDirectoryAsync(IEnumerable<ServerUser> users, CancellationToken cancellationToken = default)
-        {
-            using var t = Profiler.Task("UserService.UpdateNamesFromActiveDirectory");
-            // Users are updated one at a time, each waiting up to 30 seconds for directory
-            // details.
-            foreach (var u in users)
-            {
-                await UpdateNameFromActiveDirectoryAsync(u, cancellationToken).ConfigureAwait(false);
-            }
-        }
     }
 }
