@@ -1,0 +1,4 @@
+namespace Oblatix.ManicTime.Server;
+
+/// <summary>Answers 400.</summary>
+public class ApiException(string message) : Exception(message);

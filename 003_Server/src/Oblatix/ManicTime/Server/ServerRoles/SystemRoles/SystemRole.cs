@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Server.ServerRoles.SystemRoles;
+
+public enum SystemRole
+{
+    Administrators
+}
