@@ -51,4 +51,8 @@ internal class LicenseResolver(GlobalAppSettings globalAppSettings, LicenseCatal
 
         return new (licenseToken, licenseStatus);
     }
+
+    public LicenseInfo? GetLicense() => Resolve();
+
+    public int GetLicenseUsersLimit() => Resolve()?.Users ?? 0;
 }

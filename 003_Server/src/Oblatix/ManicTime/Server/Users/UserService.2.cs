@@ -1,9 +1,7 @@
 namespace Oblatix.ManicTime.Server.Users;
 
 using Microsoft.Extensions.Logging;
-using Server.Users.Creation;
 using Oblatix.ManicTime.Shared;
-using Microsoft.Data.SqlClient;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Data;
@@ -22,7 +20,6 @@ using Oblatix.ManicTime.Shared.Users;
 using System.Threading;
 using System;
 using System.Runtime.Versioning;
-using Server.Utils;
 
 public partial class UserService: IUserService
 {

@@ -5,11 +5,9 @@ using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.Users.Messages;
 
 using Microsoft.Extensions.Logging;
 
-using MimeKit;
 
 using System;
 using System.Linq;

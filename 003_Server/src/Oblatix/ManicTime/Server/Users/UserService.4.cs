@@ -1,16 +1,10 @@
-using System.Reactive;
 using Autofac;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Configurator;
-using Oblatix.ManicTime.Shared.Exceptions;
 using Oblatix.ManicTime.Shared.Extensions;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.Users.CurrentUser;
-using Oblatix.ManicTime.Shared.ValueTypes;
-using Log4NetLogger;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared.Helpers;

@@ -2,11 +2,8 @@
 using Oblatix.ManicTime.Shared.Users;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Membership;
-using Oblatix.ManicTime.Shared.Models;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.RepositoryFiltering;
 using Oblatix.ManicTime.Server.Database;
-using Oblatix.ManicTime.Shared.ActiveDirectory.Users;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using System;
 using System.Collections.Generic;
@@ -15,7 +12,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Shared.NotificationMails;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Server.UserManagement;
 
 namespace Oblatix.ManicTime.Server.Users
 {

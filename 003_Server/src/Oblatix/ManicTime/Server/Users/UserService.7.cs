@@ -14,9 +14,6 @@ using System.Linq;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.LeaveTypes;
 using Oblatix.ManicTime.Server.Notifications;
-using Oblatix.ManicTime.Server.TagCombinations;
-using Oblatix.ManicTime.Server.Timelines;
-using Oblatix.ManicTime.Server.Teams;
 using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace Oblatix.ManicTime.Server.Users

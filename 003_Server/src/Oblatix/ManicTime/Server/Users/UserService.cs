@@ -11,7 +11,6 @@ using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
 using Oblatix.ManicTime.Shared.Multitenancy;
-using Oblatix.ManicTime.Shared.Server.Services.Users;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
@@ -80,6 +79,7 @@ namespace Oblatix.ManicTime.Server.Users {
 			_tagCombinationListDatabase = tagCombinationListDatabase;
 			_annualLeaveDatabase = annualLeaveDatabase;
 			_licenseReader = serviceProvider.GetRequiredService<LicenseResolver>();
+			_settingsAdministration = serviceProvider.GetRequiredService<SettingsAdministration>();
 		}
 
 		public async Task DeleteAsync(int userId, CancellationToken cancellationToken) {
