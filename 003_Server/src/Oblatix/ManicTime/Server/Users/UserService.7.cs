@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Server.AppSettings;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.ServerRoles;
