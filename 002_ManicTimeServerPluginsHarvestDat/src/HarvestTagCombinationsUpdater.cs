@@ -1,5 +1,4 @@
 using Oblatix.ManicTime.Server;
-using Oblatix.ManicTime.Server.AppSettings;
 using Oblatix.ManicTime.Plugins.TagCombinationsStore;
 using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore.Models;
 using Oblatix.ManicTime.Server.Security;

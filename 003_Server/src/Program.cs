@@ -1,15 +1,25 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
+using Microsoft.AspNetCore.Mvc.Formatters;
+using ManicTime.Server.Plugins.Harvest.DataAccess;
+using ManicTime.Server.Plugins.Harvest.Settings;
+using Oblatix.ManicTime.Plugins.TagCombinationsStore;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Authentication;
 using Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Attendance;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Overtime;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.StartEnd;
 using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Links;
 using Oblatix.ManicTime.Server.Notifications;
 using Oblatix.ManicTime.Server.Plugins.Scheduler;
+using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
+using Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.Reports.Productivity;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
@@ -20,9 +30,12 @@ using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Categories;
 using Oblatix.ManicTime.Shared.Licensing;
 using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Mediator;
 using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries.TopGroupUsers;
 using Oblatix.ManicTime.Shared.Tagging;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
@@ -45,20 +58,27 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
              {
                  typeof(UserDatabase), typeof(TeamDatabase), typeof(ServerRoleDatabase), typeof(LeaveService), typeof(LeaveTypeDatabase),
                  typeof(AnnualLeaveDatabase), typeof(TimelineService), typeof(NotificationService), typeof(GlobalAppSettings),
-                 typeof(UserContextAccessor), typeof(TimelineLockService), typeof(MultitenancySettings), typeof(WindowsUserFinder)
+                 typeof(UserContextAccessor), typeof(TimelineLockService), typeof(MultitenancySettings), typeof(WindowsUserFinder),
+                 typeof(CategoryDatabase), typeof(TagCombinationListDatabase), typeof(TagCombinationsCache), typeof(DataProvider),
+                 typeof(DataProtectionIE), typeof(HarvestTagCombinationsUpdater), typeof(HarvestTagCombinationsScheduler)
              })
         container.RegisterType(type).AsSelf().AsImplementedInterfaces().SingleInstance();
     foreach (var type in new[]
              {
                  typeof(UserService), typeof(PasswordHasher), typeof(TokenGenerator), typeof(UserCache), typeof(UserContextFactory),
                  typeof(LicenseResolver), typeof(LicenseWriter), typeof(ErrorHelper), typeof(TagImportService), typeof(ServerTagTimelineService),
-                 typeof(ScreenshotsDiagnosticsService), typeof(SettingsAdministration), typeof(Uris)
+                 typeof(ScreenshotsDiagnosticsService), typeof(SettingsAdministration), typeof(Uris), typeof(AnalyticsService),
+                 typeof(StartEndControllerService), typeof(AttendanceControllerService), typeof(OvertimeControllerService),
+                 typeof(TopGroupUsersReports), typeof(ProductivityReportService)
              })
         container.RegisterType(type).AsSelf().AsImplementedInterfaces();
+    container.RegisterAssemblyTypes(typeof(Program).Assembly).AsClosedTypesOf(typeof(IRequestHandler<,>));
 });
 
 builder.Services.AddHttpContextAccessor();
-builder.Services.AddControllers().AddNewtonsoftJson();
+// A null answer is an empty 200, as the UI expects.
+builder.Services.AddControllers(o => o.OutputFormatters.OfType<HttpNoContentOutputFormatter>().Single().TreatNullValueAsNoContent = false)
+    .AddNewtonsoftJson();
 builder.Services.Configure<RopcgOptions>(builder.Configuration.GetSection("Ropcg"));
 builder.Services.AddAuthentication(ServerAuthenticationSchemes.OAuth).AddRopcgAuthentication(_ => { });
 var keys = new ContainerBuilder();

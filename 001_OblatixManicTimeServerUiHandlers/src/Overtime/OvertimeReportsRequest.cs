@@ -1,5 +1,4 @@
 using Oblatix.ManicTime.Shared.Mediator;
-using Oblatix.ManicTime.Shared.Timing;
 using Oblatix.ManicTime.Shared.Ui;
 
 namespace Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.Reports.Overtime;

@@ -73,17 +73,42 @@ public class UserDatabase(DataFolder dataFolder, TeamDatabase teamDatabase, Annu
     public Task UpdateUsernameAsync(int userId, string username, CancellationToken cancellationToken) =>
         UpdateUsernamesAsync(new() { [userId] = username }, cancellationToken);
 
-    public Task DeleteUserAccountCredentialsAsync(IUserSource user, CancellationToken cancellationToken) => throw new NotImplementedException();
+    private ServerUser Find(IUserSource user) => Where(u => u.UserType == user.UserType && u.UserKey == user.UserKey).SingleOrDefault();
 
-    public Task DeleteAllActiveDirectoryOAuthUserLogonAttemptsAsync(IUserSource user, CancellationToken cancellationToken) => throw new NotImplementedException();
+    public Task DeleteUserAccountCredentialsAsync(IUserSource user, CancellationToken cancellationToken)
+    {
+        _file.Write(users =>
+        {
+            var index = users.FindIndex(u => u.UserType == user.UserType && u.UserKey == user.UserKey);
+            if (index >= 0)
+                users[index] = users[index] with { Password = null, Token = null, CookieSecret = null };
+        });
+        return Task.CompletedTask;
+    }
 
-    public Task DeleteAllOAuthUserLogonAttemptsAsync(IUserSource user, CancellationToken cancellationToken) => throw new NotImplementedException();
+    // This server records no logon attempts of outside sign-ins, so there are none to delete.
+    public Task DeleteAllActiveDirectoryOAuthUserLogonAttemptsAsync(IUserSource user, CancellationToken cancellationToken) => Task.CompletedTask;
 
-    public Task<AnnualLeave[]> GetAnnualLeavesAsync(IUserSource user, CancellationToken cancellationToken) => throw new NotImplementedException();
+    public Task DeleteAllOAuthUserLogonAttemptsAsync(IUserSource user, CancellationToken cancellationToken) => Task.CompletedTask;
+
+    public async Task<AnnualLeave[]> GetAnnualLeavesAsync(IUserSource user, CancellationToken cancellationToken) =>
+        Find(user) is { } serverUser
+            ? (await annualLeaveDatabase.GetAllAsync(cancellationToken)).Where(l => l.UserIds.Contains(serverUser.UserId)).ToArray()
+            : null;
 
     public Task DeleteAnnualLeaveAsync(AnnualLeave leave, CancellationToken cancellationToken) => annualLeaveDatabase.DeleteAsync(leave.Id, cancellationToken);
 
-    public Task<Team[]> GetTeamsAsync(IUserSource user, CancellationToken cancellationToken) => throw new NotImplementedException();
+    public async Task<UserTeam[]> GetTeamsAsync(IUserSource user, CancellationToken cancellationToken) =>
+        Find(user) is { } serverUser
+            ? (await teamDatabase.GetAllAsync(cancellationToken)).Where(t => t.Members.Any(m => m.Type == TeamMemberType.User && m.ObjectId == serverUser.UserId))
+                .Select(t => new UserTeam(t, serverUser)).ToArray()
+            : [];
 
-    public Task DeleteAllAvatarsAsync(ServerUser user, CancellationToken cancellationToken) => throw new NotImplementedException();
+    public Task DeleteAllAvatarsAsync(ServerUser user, CancellationToken cancellationToken)
+    {
+        var folder = Path.Combine(dataFolder.Path, "avatars", user.UserId.ToString());
+        if (Directory.Exists(folder))
+            Directory.Delete(folder, true);
+        return Task.CompletedTask;
+    }
 }

@@ -10,7 +10,7 @@ public class AsyncLockWithKey(bool removeUnused)
         SemaphoreSlim semaphore;
         lock (_locks)
         {
-            var entry = _locks.GetValueOrDefault(key, (new SemaphoreSlim(1, 1), 0));
+            var entry = _locks.GetValueOrDefault(key, (Semaphore: new SemaphoreSlim(1, 1), Users: 0));
             _locks[key] = (entry.Semaphore, entry.Users + 1);
             semaphore = entry.Semaphore;
         }

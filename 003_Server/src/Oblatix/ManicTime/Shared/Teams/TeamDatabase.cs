@@ -1,4 +1,5 @@
 using Oblatix.ManicTime.Server.Database;
+using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Shared.Teams;
 
@@ -13,6 +14,12 @@ public record TeamMember(TeamMemberType Type, int ObjectId);
 public record Team(int Id, string Name, int? OwnerId, TeamMember[] Members)
 {
     public Team RemoveMember(int userId) => this with { Members = Members.Where(m => m.Type != TeamMemberType.User || m.ObjectId != userId).ToArray() };
+}
+
+/// <summary>A team that the user is a member of.</summary>
+public record UserTeam(Team Team, ServerUser User)
+{
+    public Team Remove(string userKey) => User.UserKey == userKey ? Team.RemoveMember(User.UserId) : Team;
 }
 
 /// <summary>The owner of a team, by user id, and the team's name.</summary>

@@ -23,7 +23,7 @@ public interface IUserDatabase
     Task DeleteAllOAuthUserLogonAttemptsAsync(IUserSource user, CancellationToken cancellationToken);
     Task<AnnualLeave[]> GetAnnualLeavesAsync(IUserSource user, CancellationToken cancellationToken);
     Task DeleteAnnualLeaveAsync(AnnualLeave leave, CancellationToken cancellationToken);
-    Task<Team[]> GetTeamsAsync(IUserSource user, CancellationToken cancellationToken);
+    Task<UserTeam[]> GetTeamsAsync(IUserSource user, CancellationToken cancellationToken);
     Task DeleteAllAvatarsAsync(ServerUser user, CancellationToken cancellationToken);
 }
 
