@@ -19,9 +19,12 @@ public class AuthorizationToken(IEnumerable<Operation> operations)
     public static readonly AuthorizationToken NotSet = new([]);
 
     public static AuthorizationToken FromRoles(IEnumerable<ServerRole> roles) =>
-        new(roles.Any(r => r.SystemRole == SystemRole.Administrators)
-            ? [Operation.EditSettings, Operation.CreateSetup, Operation.EditTimelines]
-            : []);
+        new(roles.SelectMany(r => r.SystemRole switch
+        {
+            SystemRole.Administrators => [Operation.EditSettings, Operation.CreateSetup, Operation.EditTimelines],
+            SystemRole.Demo => [Operation.EditSettings, Operation.CreateSetup, Operation.EditTimelines, Operation.ModifyNotAllowed],
+            _ => Array.Empty<Operation>()
+        }));
 
     public bool IsAuthorized(Operation operation) => _operations.Contains(operation);
 

@@ -2,5 +2,8 @@ namespace Oblatix.ManicTime.Server.ServerRoles.SystemRoles;
 
 public enum SystemRole
 {
-    Administrators
+    Administrators,
+
+    /// <summary>Sees what administrators see, and changes nothing (ModifyNotAllowed).</summary>
+    Demo
 }

@@ -1,12 +1,30 @@
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.Reporting.ReportQueries.GroupWork;
+using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Reporting;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries;
+using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics;
 
 /// <summary>What the reports share: their filters, their users and the users' days.</summary>
-public class AnalyticsService
+public partial class AnalyticsService(
+    ITimelineService timelineService,
+    GlobalAppSettings globalAppSettings,
+    LeaveService leaveService,
+    LeaveTypeDatabase leaveTypeDatabase,
+    TeamDatabase teamDatabase,
+    IUserDatabase userDatabase)
 {
+    private readonly ITimelineService _timelineService = timelineService;
+    private readonly GlobalAppSettings _globalAppSettings = globalAppSettings;
+    private readonly LeaveService _leaveService = leaveService;
+    private readonly LeaveTypeDatabase _leaveTypeDatabase = leaveTypeDatabase;
+    private readonly TeamDatabase _teamDatabase = teamDatabase;
+    private readonly IUserDatabase _userDatabase = userDatabase;
+
     /// <summary>Comma-separated DayOfWeek numbers (0 = Sunday); null when empty (every day).</summary>
     public static DayOfWeek[] ParseDaysOfWeek(string daysOfWeek) =>
         ParseNumbers(daysOfWeek)?.Select(d => (DayOfWeek)d).ToArray();
@@ -20,12 +38,6 @@ public class AnalyticsService
     {
         var numbers = (value ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(int.Parse).ToArray();
         return numbers.Length == 0 ? null : numbers;
-    }
-
-    /// <summary>The users of the team and of the user ids, for the given group type.</summary>
-    public Task<ReportQuery> CreateReportQueryAsync(ReportGroupType groupType, int? teamId, string[] userIds, CancellationToken cancellationToken)
-    {
-        throw new NotImplementedException();
     }
 
     /// <summary>
