@@ -87,6 +87,12 @@ keys.RegisterType<KeyRepository>();
 builder.Services.ConfigureDataProtection(keys.Build());
 
 var app = builder.Build();
+// --protect=<text> prints the text protected as the Harvest settings' secrets are kept, and exits.
+if (app.Configuration["protect"] is { } secret)
+{
+    Console.WriteLine(app.Services.GetRequiredService<IE>().Protect(secret));
+    return;
+}
 ApplicationLog.Logger = app.Logger;
 FileServer.ContentFolder = app.Environment.WebRootPath ?? FileServer.ContentFolder;
 
