@@ -76,9 +76,7 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
 });
 
 builder.Services.AddHttpContextAccessor();
-// A null answer is an empty 200, as the UI expects.
-builder.Services.AddControllers(o => o.OutputFormatters.OfType<HttpNoContentOutputFormatter>().Single().TreatNullValueAsNoContent = false)
-    .AddNewtonsoftJson();
+builder.Services.AddControllers(o => o.OutputFormatters.Insert(0, new NullAsEmptyOutputFormatter())).AddNewtonsoftJson();
 builder.Services.Configure<RopcgOptions>(builder.Configuration.GetSection("Ropcg"));
 builder.Services.AddAuthentication(ServerAuthenticationSchemes.OAuth).AddRopcgAuthentication(_ => { });
 var keys = new ContainerBuilder();
@@ -147,3 +145,11 @@ static async Task CreateFirstAdministratorAsync(IServiceProvider services, IConf
 }
 
 public partial class Program;
+
+/// <summary>A null answer is an empty 200.</summary>
+internal class NullAsEmptyOutputFormatter : IOutputFormatter
+{
+    public bool CanWriteResult(OutputFormatterCanWriteContext context) => context.Object == null && context.ObjectType != null;
+
+    public Task WriteAsync(OutputFormatterWriteContext context) => Task.CompletedTask;
+}
