@@ -3,7 +3,11 @@ using Oblatix.ManicTime.Shared.Time;
 namespace Oblatix.ManicTime.Server.Reporting.ReportQueries.GroupWork;
 
 /// <summary>A group of a report: a user (Id is the user id) or the one Total group.</summary>
-public record DayWorkSummaryGroup(string Id, string Name);
+public record DayWorkSummaryGroup(string Id, string Name)
+{
+    /// <summary>The one group of GroupByUnit.Total.</summary>
+    public static readonly DayWorkSummaryGroup Total = new("total", "Total");
+}
 
 /// <summary>First start and last end of a day's activity, as times of day since midnight.</summary>
 public record DayInterval(TimeSpan Start, TimeSpan End);

@@ -1,8 +1,12 @@
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Users;
+
 namespace Oblatix.ManicTime.Shared.Reporting.ReportQueries.TopGroupUsers;
 
 /// <summary>
 /// Hours per group (user) in the activities of the query's group type whose key is one of Keys,
-/// from From to To (exclusive), on the given days of week and hours of day (null: every one).
+/// on the days from From to To (both included), on the given days of week and hours of day (null:
+/// every one).
 /// </summary>
 public record GetTopGroupUsersQuery(
     DateTime From,
@@ -21,10 +25,40 @@ public class TopGroupUserViewModel
     public double TotalHours { get; set; }
 }
 
-public class TopGroupUsersReports
+/// <summary>The groups with the most hours first; groups with no hours are left out.</summary>
+public class TopGroupUsersReports(ITimelineService timelineService, IUserDatabase userDatabase)
 {
-    public Task<TopGroupUserViewModel[]> GetAsync(GetTopGroupUsersQuery query, CancellationToken cancellationToken)
+    public async Task<TopGroupUserViewModel[]> GetAsync(GetTopGroupUsersQuery query, CancellationToken cancellationToken)
     {
-        throw new NotImplementedException();
+        var schemaName = query.CommonQuery.GroupType == ReportGroupType.Tags ? TimelineSchemas.Tags : "ManicTime/Applications";
+        var users = (await userDatabase.GetUsersAsync(cancellationToken, query.CommonQuery.UserIds)).ToDictionary(u => u.UserId);
+        var hours = (await timelineService.GetTimelinesAsync(cancellationToken))
+            .Where(t => t.SchemaName == schemaName && users.ContainsKey(t.OwnerId))
+            .SelectMany(t => t.Activities.Where(a => query.Keys.Contains(a.GroupKey)).Select(a => (User: users[t.OwnerId], Hours: Hours(a, query))))
+            .Where(x => x.Hours > 0);
+        var groups = query.GroupBy == GroupByUnit.Total
+            ? hours.GroupBy(_ => ("total", "Total"))
+            : hours.GroupBy(x => (x.User.UserId.ToString(), x.User.DisplayName));
+        var result = groups.Select(g => new TopGroupUserViewModel { Id = g.Key.Item1, Name = g.Key.Item2, TotalHours = g.Sum(x => x.Hours) })
+            .OrderByDescending(g => g.TotalHours);
+        return (query.MaxResultCount is { } max ? result.Take(max) : result).ToArray();
+    }
+
+    /// <summary>The activity's hours within the query's days, counting only its days of week and hours of day.</summary>
+    private static double Hours(Activity activity, GetTopGroupUsersQuery query)
+    {
+        var start = activity.Start < query.From ? query.From : activity.Start;
+        var end = activity.End < query.To.Date.AddDays(1) ? activity.End : query.To.Date.AddDays(1);
+        var hours = 0.0;
+        while (start < end)
+        {
+            var next = start.Date.AddHours(start.Hour + 1);
+            if (next > end)
+                next = end;
+            if ((query.DaysOfWeek == null || query.DaysOfWeek.Contains(start.DayOfWeek)) && (query.HoursOfDay == null || query.HoursOfDay.Contains(start.Hour)))
+                hours += (next - start).TotalHours;
+            start = next;
+        }
+        return hours;
     }
 }

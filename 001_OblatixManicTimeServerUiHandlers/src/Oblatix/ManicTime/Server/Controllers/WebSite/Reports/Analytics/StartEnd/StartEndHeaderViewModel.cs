@@ -68,6 +68,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.StartEn
                 AverageStartTimeOk = true,
                 AverageEndTimeOk = true,
                 AverageDurationOk = true,
+                TotalLateForWorkOk = true,
+                TotalEarlyLeaveOk = true,
             };
 
             if (isSingleUserReport)
