@@ -124,7 +124,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
 						var user = (await _userDatabase
 							.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(UserTypes.ManicTime, model.ClientUsername.ToLower()), CancellationToken.None))
 							.SingleOrDefault(a => a.LockSecret == null);
-						server.AccessToken = user != null ? user.Token : null;
+						server.AccessToken = user != null ? TripleDesCipher.Decrypt(user.Token) : null;
 					}
 				}
 				else
