@@ -14,5 +14,10 @@ public record WindowsUser(string SecurityId, string Username, string Name) : IUs
     public string UserType => UserTypes.Windows;
     public string UserKey => SecurityId;
 
+    /// <summary>One directory account, whatever name it is stored under.</summary>
+    public virtual bool Equals(WindowsUser other) => other?.SecurityId == SecurityId;
+
+    public override int GetHashCode() => SecurityId?.GetHashCode() ?? 0;
+
     public Task<UserDetails> GetUserDetailsAsync(TimeSpan timeout, CancellationToken cancellationToken) => Task.FromResult(new UserDetails(Name));
 }

@@ -46,8 +46,8 @@ public record ServerUser : IUserSource
         this with { PasswordResetSecret = passwordResetSecret, PasswordResetDate = passwordResetDate };
     public ServerUser ResetPassword(string password, string token, string cookieSecret) =>
         RemoveResetPassword() with { Password = password, Token = token, CookieSecret = cookieSecret };
-    public ServerUser ResetPasswordHard(string password, string token, string cookieSecret) =>
-        ResetPassword(password, token, cookieSecret) with { LockSecret = null };
+    // No reset secret asked; a locked or invited user stays locked.
+    public ServerUser ResetPasswordHard(string password, string token, string cookieSecret) => ResetPassword(password, token, cookieSecret);
     public ServerUser RemoveResetPassword() => this with { PasswordResetSecret = null, PasswordResetDate = null };
     public ServerUser SetMailError(string mailError) => this with { MailError = mailError };
     public ServerUser Archive() => this with { Archived = true };
