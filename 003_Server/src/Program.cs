@@ -149,7 +149,7 @@ public partial class Program;
 /// <summary>A null answer is an empty 200.</summary>
 internal class NullAsEmptyOutputFormatter : IOutputFormatter
 {
-    public bool CanWriteResult(OutputFormatterCanWriteContext context) => context.Object == null && context.ObjectType != null;
+    public bool CanWriteResult(OutputFormatterCanWriteContext context) => context.Object == null;
 
     public Task WriteAsync(OutputFormatterWriteContext context) => Task.CompletedTask;
 }

@@ -30,9 +30,6 @@ public class DataProvider(GlobalAppSettings appSettings, IE ie)
         var snapshot = appSettings.GetSnapshot();
         var configuration = snapshot.GetHarvestConfiguration(ie);
         var adminUser = snapshot.GetHarvestAdminUser(ie);
-        if (configuration?.ClientSecret == null || adminUser?.RefreshToken == null)
-            throw new InvalidOperationException("Harvest configuration or admin user is not set.");
-
         var api = new Api(
             configuration.ApiBaseUrl.TrimEnd('/') + "/v2/",
             adminUser.AccountId,

@@ -9,7 +9,7 @@ public class SettingsAdministration(GlobalAppSettings globalAppSettings)
     public async Task<CustomWorkTimeSettings[]> GetAllCustomWorkTimeSettingsAsync(CancellationToken cancellationToken)
     {
         using var updater = await globalAppSettings.GetUpdaterForGlobalScopeAsync(cancellationToken).ConfigureAwait(false);
-        return updater.GetWorkTimeCustomWorkTime().Select(x => new CustomWorkTimeSettings(int.Parse(x.Key.Split('_')[0]), x.Key)).ToArray();
+        return updater.GetWorkTimeCustomWorkTime().Select(x => new CustomWorkTimeSettings(x.UserId, x.Key)).ToArray();
     }
 
     public async Task DeleteCustomWorkTimeSettingsAsync(string customWorkTimeSettingsId, CancellationToken cancellationToken)

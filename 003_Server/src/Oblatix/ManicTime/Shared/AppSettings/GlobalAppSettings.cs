@@ -66,11 +66,9 @@ public class GlobalAppSettings(DataFolder dataFolder, UserContextAccessor userCo
 
 public class GlobalAppSettingsSnapshot(JObject root)
 {
-    public JObject Root { get; } = root;
-
     public T Get<T>(string path)
     {
-        var token = string.IsNullOrEmpty(path) ? null : Root.SelectToken(path);
+        var token = string.IsNullOrEmpty(path) ? null : root.SelectToken(path);
         return token == null || token.Type == JTokenType.Null ? default : token.ToObject<T>();
     }
 }

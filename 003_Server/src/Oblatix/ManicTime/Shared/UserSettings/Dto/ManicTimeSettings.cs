@@ -9,7 +9,7 @@ public class ManicTimeSettings
     public string DatabasePassword { get; set; }
     public string License { get; set; }
     public bool AllowEdit { get; set; }
-    public bool ShowTrayIcon { get; set; } = true;
+    public bool ShowTrayIcon { get; set; }
     public bool ComingFromAwayNotification { get; set; }
     public bool EnableScreenshots { get; set; }
     public bool TrackPrivateBrowsing { get; set; }

@@ -1,3 +1,4 @@
+using Oblatix.ManicTime.Server.Reporting.ReportQueries.GroupWork;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
 
@@ -37,9 +38,9 @@ public class TopGroupUsersReports(ITimelineService timelineService, IUserDatabas
             .SelectMany(t => t.Activities.Where(a => query.Keys.Contains(a.GroupKey)).Select(a => (User: users[t.OwnerId], Hours: Hours(a, query))))
             .Where(x => x.Hours > 0);
         var groups = query.GroupBy == GroupByUnit.Total
-            ? hours.GroupBy(_ => ("total", "Total"))
-            : hours.GroupBy(x => (x.User.UserId.ToString(), x.User.DisplayName));
-        var result = groups.Select(g => new TopGroupUserViewModel { Id = g.Key.Item1, Name = g.Key.Item2, TotalHours = g.Sum(x => x.Hours) })
+            ? hours.GroupBy(_ => DayWorkSummaryGroup.Total)
+            : hours.GroupBy(x => new DayWorkSummaryGroup(x.User.UserId.ToString(), x.User.DisplayName));
+        var result = groups.Select(g => new TopGroupUserViewModel { Id = g.Key.Id, Name = g.Key.Name, TotalHours = g.Sum(x => x.Hours) })
             .OrderByDescending(g => g.TotalHours);
         return (query.MaxResultCount is { } max ? result.Take(max) : result).ToArray();
     }

@@ -11,14 +11,16 @@ public partial class AnalyticsService
     /// The users of the team (and of its member teams) and of the user ids, for the given group type;
     /// every user when neither is given.
     /// </summary>
-    public async Task<ReportQuery> CreateReportQueryAsync(ReportGroupType groupType, int? teamId, string[] userIds, CancellationToken cancellationToken)
+    public async Task<ReportQuery> CreateReportQueryAsync(ReportGroupType groupType, int? teamId, string[] userIds, CancellationToken cancellationToken) =>
+        new(groupType, (await GetReportUsersAsync(teamId, userIds, cancellationToken)).Select(u => u.UserId).ToArray());
+
+    private async Task<ServerUser[]> GetReportUsersAsync(int? teamId, string[] userIds, CancellationToken cancellationToken)
     {
         var ids = (userIds ?? []).Select(int.Parse).ToList();
         if (teamId != null)
-            ids.AddRange(TeamUserIds(await _teamDatabase.GetAllAsync(cancellationToken), teamId.Value, []));
+            ids.AddRange(TeamUserIds(await teamDatabase.GetAllAsync(cancellationToken), teamId.Value, []));
         var query = teamId == null && ids.Count == 0 ? UserDatabaseQuery.All : UserDatabaseQuery.All.WithUserIds(ids.ToArray());
-        var users = await _userDatabase.GetAsync(query, cancellationToken);
-        return new ReportQuery(groupType, users.Select(u => u.UserId).ToArray());
+        return await userDatabase.GetAsync(query, cancellationToken);
     }
 
     private static IEnumerable<int> TeamUserIds(Team[] teams, int teamId, HashSet<int> seen) =>

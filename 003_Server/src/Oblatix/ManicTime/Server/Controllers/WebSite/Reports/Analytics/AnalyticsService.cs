@@ -19,13 +19,6 @@ public partial class AnalyticsService(
     TeamDatabase teamDatabase,
     IUserDatabase userDatabase)
 {
-    private readonly ITimelineService _timelineService = timelineService;
-    private readonly GlobalAppSettings _globalAppSettings = globalAppSettings;
-    private readonly LeaveService _leaveService = leaveService;
-    private readonly LeaveTypeDatabase _leaveTypeDatabase = leaveTypeDatabase;
-    private readonly TeamDatabase _teamDatabase = teamDatabase;
-    private readonly IUserDatabase _userDatabase = userDatabase;
-
     /// <summary>Comma-separated DayOfWeek numbers (0 = Sunday); null when empty (every day).</summary>
     public static DayOfWeek[] ParseDaysOfWeek(string daysOfWeek) =>
         ParseNumbers(daysOfWeek)?.Select(d => (DayOfWeek)d).ToArray();
@@ -46,7 +39,7 @@ public partial class AnalyticsService(
     /// date: the day summaries that the start/end, attendance and overtime reports compute from.
     /// Days after today (when given) are not counted as missed: they are left out.
     /// The users are the team's members (members that are teams count with their members) and the
-    /// given user ids; with neither, every user (CreateReportQueryAsync). GroupByUnit.User gives a group
+    /// given user ids; with neither, every user (GetReportUsersAsync). GroupByUnit.User gives a group
     /// per user (Id the user id, Name the user's name, a summary a date); Total gives the one group
     /// DayWorkSummaryGroup.Total, even with no users, holding every user's summary of each date.
     /// A user's day runs from the work-time day start (workTime.dayStart) to the next one; their
@@ -60,12 +53,11 @@ public partial class AnalyticsService(
     public async Task<Dictionary<DayWorkSummaryGroup, Dictionary<DateOnly, GroupDayWorkSummary[]>>> GetDayWorkSummariesAsync(DateOnly from, DateOnly to,
         int? teamId, string[] userIds, GroupByUnit grouping, DayOfWeek[] daysOfWeek, int[] hoursOfDay, DateOnly? today, CancellationToken cancellationToken)
     {
-        var query = await CreateReportQueryAsync(ReportGroupType.Applications, teamId, userIds, cancellationToken);
-        var users = (await _userDatabase.GetUsersAsync(cancellationToken, query.UserIds)).OrderBy(u => u.UserId);
-        var workTime = _globalAppSettings.GetSnapshotForGlobalScope().GetWorkTime();
-        var leaves = (await _leaveService.GetAsync(from, to, cancellationToken)).ToLookup(l => (l.UserId, l.Date));
-        var leaveTypes = (await _leaveTypeDatabase.GetAllAsync(cancellationToken)).ToDictionary(t => t.Id, t => t.Name);
-        var usage = (await _timelineService.GetTimelinesAsync(cancellationToken))
+        var users = (await GetReportUsersAsync(teamId, userIds, cancellationToken)).OrderBy(u => u.UserId);
+        var workTime = globalAppSettings.GetSnapshotForGlobalScope().GetWorkTime();
+        var leaves = (await leaveService.GetAsync(from, to, cancellationToken)).ToLookup(l => (l.UserId, l.Date));
+        var leaveTypes = (await leaveTypeDatabase.GetAllAsync(cancellationToken)).ToDictionary(t => t.Id, t => t.Name);
+        var usage = (await timelineService.GetTimelinesAsync(cancellationToken))
             .Where(t => t.SchemaName == TimelineSchemas.ComputerUsage).ToLookup(t => t.OwnerId);
         var result = new Dictionary<DayWorkSummaryGroup, Dictionary<DateOnly, GroupDayWorkSummary[]>>();
         if (grouping == GroupByUnit.Total)
