@@ -115,6 +115,7 @@ public class AttendanceOvertimeTests(AttendanceOvertimeFixture server) : IClassF
             ],
             result["items"].Select(i => i["date"] + ":" + i["dayType"]["type"] + i["dayType"]["name"] + ","
                                         + Figures(i, "startTime,endTime,workTime,expectedWorkTime,overtime")));
+        Assert.Empty((await PostAsync("OvertimeDetailsRequest", 0, "99"))["items"]);
     }
 
     [Fact]

@@ -111,6 +111,7 @@ public class SetupTests(SetupFixture server) : IClassFixture<SetupFixture>
         {
             Assert.Equal(HttpStatusCode.Forbidden, (await plain.GetAsync(path)).StatusCode);
             Assert.Equal(HttpStatusCode.Forbidden, (await plain.PostAsync(path, Form("ServerUrl", "http://plain"))).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await plain.GetAsync(path + "/checkUser?clientUsername=admin@example.com")).StatusCode);
             var answer = await demo.PostAsync(path, Form("serverUrl", "http://demo", "licenseType", "trial",
                 "loadTagsFromServerOption", "all", "applicationTracking", "all", "webSiteTracking", "all"));
             Assert.Contains("http://demo", await answer.Content.ReadAsStringAsync());

@@ -53,7 +53,7 @@ public class RopcgResponseMiddleware(RequestDelegate next)
                     .Select(a => a.Trim());
 
                 var mediaType = jsonOutputFormatter.SupportedMediaTypes
-                    .SingleOrDefault(a => mediaTypes.Any(smt => smt.Equals(a, StringComparison.OrdinalIgnoreCase)));
+                    .FirstOrDefault(a => mediaTypes.Any(smt => smt.Equals(a, StringComparison.OrdinalIgnoreCase)));
 
                 if (mediaType != null)
                 {

@@ -54,6 +54,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
 		public async Task<object> CheckUser(string clientUsername, string clientPassword, bool updateClientPassword, CancellationToken cancellationToken)
 		{
 			var authorizationToken = _authorizationTokenAccessor.Token;
+			authorizationToken.AssertAuthorized(Operation.CreateSetup);
 			if (authorizationToken.IsAuthorized(Operation.ModifyNotAllowed))
 				return ClientValidStatus.Success;
 			try

@@ -51,6 +51,7 @@ public class SetupObsoleteController : Controller
     [HttpGet("checkUser")]
     public bool CheckUser(string clientUsername, string clientPassword, bool updateClientPassword)
     {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
         if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.ModifyNotAllowed))
         {
             return true;
