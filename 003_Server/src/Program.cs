@@ -34,6 +34,7 @@ using Oblatix.ManicTime.Shared.Categories;
 using Oblatix.ManicTime.Shared.Licensing;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Mediator;
+using Oblatix.ManicTime.Shared.Membership;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.TopGroupUsers;
 using Oblatix.ManicTime.Shared.Tagging;
@@ -67,7 +68,7 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
              {
                  typeof(UserService), typeof(PasswordHasher), typeof(TokenGenerator), typeof(UserCache), typeof(UserContextFactory),
                  typeof(LicenseResolver), typeof(LicenseWriter), typeof(ErrorHelper), typeof(TagImportService), typeof(ServerTagTimelineService),
-                 typeof(ScreenshotsDiagnosticsService), typeof(SettingsAdministration), typeof(Uris), typeof(AnalyticsService),
+                 typeof(ScreenshotsDiagnosticsService), typeof(SettingsAdministration), typeof(UserCredentialsManager), typeof(Uris), typeof(AnalyticsService),
                  typeof(StartEndControllerService), typeof(AttendanceControllerService), typeof(OvertimeControllerService),
                  typeof(TopGroupUsersReports), typeof(ProductivityReportService)
              })

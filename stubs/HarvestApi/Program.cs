@@ -34,22 +34,22 @@ public static class Stub
                 return Results.Json(new { error = "invalid_grant" }, SnakeCase, statusCode: 400);
             var accessToken = Guid.NewGuid().ToString("N");
             accessTokens[accessToken] = true;
-            return Results.Json(new { access_token = accessToken, refresh_token = data.RefreshToken, token_type = "bearer", expires_in = 1209600 }, SnakeCase);
+            return Results.Json(new { access_token = accessToken }, SnakeCase);
         });
 
         app.MapGet("/v2/projects", (HttpRequest request, DateTimeOffset? updated_since) =>
             Api(request, data => Page(request, "projects", data.Projects
                 .Where(p => updated_since == null || p.UpdatedAt >= updated_since)
-                .Select(p => new { id = p.Id, name = p.Name, is_active = true, updated_at = p.UpdatedAt }))));
+                .Select(p => new { id = p.Id, name = p.Name }))));
 
         app.MapGet("/v2/projects/{projectId:long}/task_assignments", (HttpRequest request, long projectId) =>
             Api(request, data => data.Projects.FirstOrDefault(p => p.Id == projectId) is { } project
-                ? Page(request, "task_assignments", project.Tasks.Select(t => new { is_active = true, task = t }))
+                ? Page(request, "task_assignments", project.Tasks.Select(t => new { task = t }))
                 : Results.Json(new { error = "not_found" }, SnakeCase, statusCode: 404)));
 
         app.MapGet("/v2/projects/{projectId:long}/user_assignments", (HttpRequest request, long projectId) =>
             Api(request, data => data.Projects.FirstOrDefault(p => p.Id == projectId) is { } project
-                ? Page(request, "user_assignments", project.Users.Select(u => new { is_active = true, user = u }))
+                ? Page(request, "user_assignments", project.Users.Select(u => new { user = new { id = u } }))
                 : Results.Json(new { error = "not_found" }, SnakeCase, statusCode: 404)));
 
         // An API call needs an access token this stub handed out and the account's id.
@@ -65,22 +65,16 @@ public static class Stub
         return app;
     }
 
-    /// <summary>One page (page, per_page from the query) of a list, with Harvest's paging fields.</summary>
+    /// <summary>One page (page from the query) of a list, and the number of the next page, if any.</summary>
     private static IResult Page<T>(HttpRequest request, string listName, IEnumerable<T> all)
     {
+        const int perPage = 2000;
         var items = all.ToList();
-        var perPage = int.TryParse(request.Query["per_page"], out var size) && size > 0 ? size : 2000;
         var page = int.TryParse(request.Query["page"], out var number) && number > 0 ? number : 1;
-        var totalPages = Math.Max(1, (items.Count + perPage - 1) / perPage);
         return Results.Json(new Dictionary<string, object>
         {
             [listName] = items.Skip((page - 1) * perPage).Take(perPage),
-            ["per_page"] = perPage,
-            ["total_pages"] = totalPages,
-            ["total_entries"] = items.Count,
-            ["next_page"] = page < totalPages ? page + 1 : null,
-            ["previous_page"] = page > 1 ? page - 1 : null,
-            ["page"] = page
+            ["next_page"] = page * perPage < items.Count ? page + 1 : null
         }, SnakeCase);
     }
 }
@@ -88,6 +82,6 @@ public static class Stub
 /// <summary>The stub's JSON file: the OAuth client, the admin's refresh token, the account and its projects.</summary>
 public record StubData(string ClientId, string ClientSecret, string RefreshToken, string AccountId, List<StubProject> Projects);
 
-public record StubProject(long Id, string Name, DateTimeOffset UpdatedAt, List<StubItem> Tasks, List<StubItem> Users);
+public record StubProject(long Id, string Name, DateTimeOffset UpdatedAt, List<StubItem> Tasks, List<long> Users);
 
 public record StubItem(long Id, string Name);

@@ -1,6 +1,5 @@
 // Stand-in for the Windows directory, which this machine doesn't have: the directory's users are
 // read from windowsDirectory.json in the data folder, a list of {"SecurityId", "Username", "Name"}.
-using Newtonsoft.Json;
 using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Shared.Users;
 
@@ -8,14 +7,9 @@ namespace Stubs.WindowsDirectory;
 
 public class WindowsUserFinder(DataFolder dataFolder) : IWindowsUserFinder
 {
-    private WindowsUser[] Users
-    {
-        get
-        {
-            var path = Path.Combine(dataFolder.Path, "windowsDirectory.json");
-            return File.Exists(path) ? JsonConvert.DeserializeObject<WindowsUser[]>(File.ReadAllText(path)) : [];
-        }
-    }
+    private readonly JsonFile<List<WindowsUser>> _file = new(dataFolder, "windowsDirectory.json");
+
+    private WindowsUser[] Users => _file.Read(users => users.ToArray());
 
     public Task<WindowsUser[]> GetUsersAsync(CancellationToken cancellationToken) => Task.FromResult(Users);
 

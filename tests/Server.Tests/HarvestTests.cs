@@ -62,7 +62,7 @@ public class HarvestTests(HarvestFixture server) : IClassFixture<HarvestFixture>
     private static readonly string Old = DateTimeOffset.UtcNow.AddDays(-2).ToString("O");
 
     private static string Project(long id, string name, string updatedAt, params string[] tasks) =>
-        $$"""{"id":{{id}},"name":"{{name}}","updatedAt":"{{updatedAt}}","tasks":[{{string.Join(",", tasks)}}],"users":[{"id":501,"name":"Ann"}]}""";
+        $$"""{"id":{{id}},"name":"{{name}}","updatedAt":"{{updatedAt}}","tasks":[{{string.Join(",", tasks)}}],"users":[501]}""";
 
     private static string Item(long id, string name) => $$"""{"id":{{id}},"name":"{{name}}"}""";
 

@@ -41,7 +41,8 @@ public class OvertimeDetailsRequestHandler : IRequestHandler<OvertimeDetailsRequ
 
         // The service result is expected to hold at most one group; SingleOrDefault throws
         // InvalidOperationException if it holds more.
-        var items = overtimeDetails.SingleOrDefault().Value ?? [];
+        var items = overtimeDetails.SingleOrDefault().Value;
+        items ??= [];
 
         // ToArray materializes the projection, so the response carries a finished array rather
         // than a deferred query over the service result.

@@ -5,7 +5,7 @@ public record HarvestProject(long Id, string Name, IReadOnlyList<HarvestTask> As
 
 public record HarvestTask(long Id, string Name);
 
-public record HarvestUser(long Id, string Name);
+public record HarvestUser(long Id);
 
 /// <summary>The custom data of a stored tag combination made from a Harvest project's task.</summary>
 public record HarvestTagCombinationCustomData(long ProjectId, long TaskId, long[] UserIds);

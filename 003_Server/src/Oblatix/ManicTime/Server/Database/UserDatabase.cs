@@ -9,7 +9,7 @@ public class UserDatabase(DataFolder dataFolder, TeamDatabase teamDatabase, Annu
 {
     private readonly JsonFile<List<ServerUser>> _file = new(dataFolder, "users.json");
 
-    private ServerUser[] Where(Func<ServerUser, bool> predicate) => _file.Read(users => users.Where(predicate).ToArray());
+    private ServerUser[] Where(Func<ServerUser, bool> predicate) => _file.Read(users => users.Where(predicate).Select(u => u with { }).ToArray());
 
     public Task<ServerUser[]> GetAsync(UserDatabaseQuery query, CancellationToken cancellationToken) => Task.FromResult(Where(query.Matches));
 

@@ -11,7 +11,7 @@ public class PasswordHasher
     public string HashPassword(string password) => _hasher.HashPassword(null, password);
 
     public bool VerifyHashedPassword(string hashedPassword, string password) =>
-        hashedPassword != null && _hasher.VerifyHashedPassword(null, hashedPassword, password) != PasswordVerificationResult.Failed;
+        _hasher.VerifyHashedPassword(null, hashedPassword, password) != PasswordVerificationResult.Failed;
 }
 
 public class TokenGenerator

@@ -56,12 +56,8 @@ public class UserContextAccessor(IHttpContextAccessor httpContextAccessor, IUser
         var userKey = httpContext?.User.FindFirstValue(ClaimTypes.NameIdentifier);
         if (userKey == null)
             return null;
-        if (httpContext.Items[typeof(UserContext)] is UserContext context)
-            return context;
         var user = userDatabase.GetAsync(UserDatabaseQuery.All with { UserKey = userKey }, CancellationToken.None).Result.SingleOrDefault();
-        context = user == null ? null : userContextFactory.CreateAsync(user, CancellationToken.None).Result;
-        httpContext.Items[typeof(UserContext)] = context;
-        return context;
+        return user == null ? null : userContextFactory.CreateAsync(user, CancellationToken.None).Result;
     }
 
     private class Scope(Action dispose) : IDisposable

@@ -9,7 +9,7 @@ namespace Oblatix.ManicTime.Server.Users;
 public partial class UserService
 {
     private readonly SettingsAdministration _settingsAdministration;
-    private readonly UserCredentialsManager _userCredentialsManager = new();
+    private readonly UserCredentialsManager _userCredentialsManager;
     private ServerUser[] _allUsers;
 
     private IUserDatabase _userAdministration => _userDatabase;

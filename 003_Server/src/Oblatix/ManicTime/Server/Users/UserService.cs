@@ -10,6 +10,7 @@ using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
+using Oblatix.ManicTime.Shared.Membership;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
@@ -80,6 +81,7 @@ namespace Oblatix.ManicTime.Server.Users {
 			_annualLeaveDatabase = annualLeaveDatabase;
 			_licenseReader = serviceProvider.GetRequiredService<LicenseResolver>();
 			_settingsAdministration = serviceProvider.GetRequiredService<SettingsAdministration>();
+			_userCredentialsManager = serviceProvider.GetRequiredService<UserCredentialsManager>();
 		}
 
 		public async Task DeleteAsync(int userId, CancellationToken cancellationToken) {

@@ -33,7 +33,6 @@ public class TagCombinationListDatabase(
     {
         var userId = TenantUserId;
         _file.Write(lists => lists[Key(userId)] = tagCombinations);
-        cache.InvalidateCache(userId);
         return Task.CompletedTask;
     }
 

@@ -1,3 +1,4 @@
+using Oblatix.ManicTime.Server.Controllers.WebSite.Shared;
 using Oblatix.ManicTime.Shared.Time;
 
 namespace Oblatix.ManicTime.Server.Reporting.ReportQueries.GroupWork;
@@ -43,6 +44,10 @@ public record GroupDayWorkSummary
 
 public static class DayWorkSummaryExtensions
 {
+    /// <summary>Seconds from the day's first start to its last end; null when it has no activity.</summary>
+    public static int? Duration(this GroupDayWorkSummary day) =>
+        (int?)RangeService.GetDuration(day.DayInterval?.Start.ToTimeSpanSeconds(), day.DayInterval?.End.ToTimeSpanSeconds());
+
     /// <summary>Average of the starts measured from the shifted day start, as a time of day.</summary>
     public static TimeSpan? AverageStartTime<T>(this IEnumerable<T> items, Func<T, TimeSpan?> start, DayStartShift dayStartShift) =>
         Average(items.Select(start).Where(t => t != null).Select(t => t.Value.StartTimeToElapsedSinceDayStart(dayStartShift)), dayStartShift);

@@ -1,4 +1,3 @@
-using Oblatix.ManicTime.Server.Controllers.WebSite.Shared;
 using Oblatix.ManicTime.Server.Reporting.ReportQueries.GroupWork;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Reporting;
@@ -94,6 +93,5 @@ public class OvertimeControllerService(AnalyticsService analyticsService, Global
         }).ToArray());
     }
 
-    private static int WorkTime(GroupDayWorkSummary day) =>
-        (int)(RangeService.GetDuration(day.DayInterval?.Start.ToTimeSpanSeconds(), day.DayInterval?.End.ToTimeSpanSeconds()) ?? 0);
+    private static int WorkTime(GroupDayWorkSummary day) => day.Duration() ?? 0;
 }

@@ -1,4 +1,3 @@
-using Oblatix.ManicTime.Server.Controllers.WebSite.Shared;
 using Oblatix.ManicTime.Server.Core.Database;
 using Oblatix.ManicTime.Server.Reporting.ReportQueries.GroupWork;
 using Oblatix.ManicTime.Shared.AppSettings;
@@ -66,7 +65,7 @@ public class StartEndControllerService(AnalyticsService analyticsService, Global
                 Seconds(withData.AverageEndTime(d => d.DayInterval.End, shift)),
                 Average(withData.Select(d => (int?)d.ActiveTime)),
                 Average(withData.Select(d => (int?)d.AwayTime)),
-                Average(withData.Select(Duration)),
+                Average(withData.Select(d => d.Duration())),
                 Average(days.Select(d => d.ExpectedDuration)),
                 required.Length == 0 ? null : required.Count(d => IsEarlyLeave(d, shift)),
                 required.Length == 0 ? null : required.Count(d => IsLateForWork(d, shift)),
@@ -87,7 +86,7 @@ public class StartEndControllerService(AnalyticsService analyticsService, Global
         return groups.ToDictionary(g => g.Key, g => new StartEndDetailsViewModel(g.Value.Select(day =>
         {
             var withData = day.Value.Where(d => d.DayInterval != null).ToArray();
-            var duration = Average(withData.Select(Duration));
+            var duration = Average(withData.Select(d => d.Duration()));
             var expectedDuration = Average(day.Value.Select(d => d.ExpectedDuration));
             // A work day for any user makes it a work day; a leave day only when all are on leave.
             return new StartEndDetailItemViewModel(day.Key.ToDate(), day.Value.Select(d => d.DayType).MinBy(t => t.Type),
@@ -121,9 +120,6 @@ public class StartEndControllerService(AnalyticsService analyticsService, Global
     private static bool IsEarlyLeave(GroupDayWorkSummary day, DayStartShift shift) =>
         day.DayInterval != null && day.DayInterval.End.EndTimeToElapsedSinceDayStart(shift)
         < TimeSpan.FromSeconds(day.ExpectedEndTime.Value).EndTimeToElapsedSinceDayStart(shift);
-
-    private static int? Duration(GroupDayWorkSummary day) =>
-        (int?)RangeService.GetDuration(day.DayInterval.Start.ToTimeSpanSeconds(), day.DayInterval.End.ToTimeSpanSeconds());
 
     private static int? Seconds(TimeSpan? time) => (int?)time?.ToTimeSpanSeconds();
 
