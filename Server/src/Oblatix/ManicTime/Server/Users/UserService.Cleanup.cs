@@ -139,12 +139,12 @@ namespace Oblatix.ManicTime.Server.Users
 
 		private Task RemoveMailNotificationSettingsAsync ( IUserSource user, CancellationToken cancellationToken )
 		{
-			return _globalAppSettingsUpdater.UpdateUserNotificationSettingsOfScheduleDistributionTargetAsync ( ScheduleDistributionRecipientType.UserMail, user.UserKey, cancellationToken );
+			return _globalAppSettings.UpdateUserNotificationSettingsOfScheduleDistributionTargetAsync ( ScheduleDistributionRecipientType.UserMail, user.UserKey, cancellationToken );
 		}
 
 		private Task RemoveUserNotificationSettingsAsync ( IUserSource user, CancellationToken cancellationToken )
 		{
-			return _globalAppSettingsUpdater.RemoveDistributionToUserNotificationsOfUserAsync ( user.UserKey, _userCredentialsManager.GetAuthorize(user.UserType), cancellationToken );
+			return _globalAppSettings.RemoveDistributionToUserNotificationsOfUserAsync ( user.UserKey, _userCredentialsManager.GetAuthorize(user.UserType), cancellationToken );
 		}
 	}
 }

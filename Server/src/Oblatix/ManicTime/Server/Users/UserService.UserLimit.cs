@@ -44,7 +44,7 @@ public partial class UserService: IUserService
     {
         // Deactivation only changes status and saves; the user and the data they own are kept.
         serverUser.Status = EmployeeStatus.Deactivated;
-        return await _userAdministration.SaveUserAsync(serverUser, cancellationToken);
+        return await _userDatabase.SaveUserAsync(serverUser, cancellationToken);
     }
 
     /// <inheritdoc />
