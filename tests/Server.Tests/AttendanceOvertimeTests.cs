@@ -7,6 +7,7 @@ using Oblatix.ManicTime.Server.LeaveOfAbsence.LeaveTypes;
 using Oblatix.ManicTime.Server.Reporting.ReportQueries.GroupWork;
 using Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.Reports.Attendance;
 using Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.Reports.Attendance.Details;
+using Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.WorkDay;
 
 namespace Server.Tests;
 
@@ -125,7 +126,7 @@ public class AttendanceOvertimeTests(AttendanceOvertimeFixture server) : IClassF
             new DayWorkTypeInfo(DayWorkType.Leave, "Vacation"), [new(new LeaveType(1, "Vacation"), ["a"], 7)],
             [new("A", AttendanceStatus.Leave, true, false), null]));
 
-        Assert.Equal(new DayWorkTypeInfoViewModel2(DayWorkType2.Leave, "Vacation"), item.DayType);
+        Assert.Equal(new DayWorkTypeInfoViewModel(DayWorkTypeModel.Leave, "Vacation"), item.DayType);
         Assert.Equal((new AttendanceLeaveType(1, "Vacation"), "a", 7), (item.LeaveTypesWithUsers[0].Type, item.LeaveTypesWithUsers[0].Usernames.Single(), item.LeaveTypesWithUsers[0].LeaveId));
         Assert.Equal([new AttendanceUser("A", 2, true, false), null], item.Users);
     }

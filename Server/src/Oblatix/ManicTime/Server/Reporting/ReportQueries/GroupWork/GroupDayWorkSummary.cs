@@ -13,7 +13,7 @@ public record DayWorkSummaryGroup(string Id, string Name)
 /// <summary>First start and last end of a day's activity, as times of day since midnight.</summary>
 public record DayInterval(TimeSpan Start, TimeSpan End);
 
-/// <summary>The kind of a day; the UI's DayWorkTypeModel and DayWorkType2 share these values.</summary>
+/// <summary>The kind of a day; the UI's DayWorkTypeModel shares these values.</summary>
 public enum DayWorkType
 {
     WorkDay = 0,

@@ -10,6 +10,9 @@ public enum DayWorkTypeModel
     Leave = 2
 }
 
+/// <summary>
+/// Type comes from a numeric cast of the model's day type; Name is copied as given.
+/// </summary>
 public record DayWorkTypeInfoViewModel(DayWorkTypeModel Type, string Name);
 
 public static class DayWorkTypeExtensions

@@ -1,11 +1,12 @@
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Attendance;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Leave.Models;
+using Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.WorkDay;
 
 namespace Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.Reports.Attendance.Details;
 
 public record AttendanceDetailsItem(
     DateTime Date,
-    DayWorkTypeInfoViewModel2 DayType,
+    DayWorkTypeInfoViewModel DayType,
     AttendanceLeaveTypeWithUsers[] LeaveTypesWithUsers,
     AttendanceUser[] Users)
 {
@@ -15,9 +16,9 @@ public record AttendanceDetailsItem(
         // entries are kept so positions still match. Type and AttendanceStatus are cast by numeric
         // value, so both enums must stay aligned.
         return new AttendanceDetailsItem(Date: model.Date,
-            DayType: model.DayType == null ? null : new DayWorkTypeInfoViewModel2((DayWorkType2) model.DayType.Type, model.DayType.Name),
+            DayType: model.DayType == null ? null : new DayWorkTypeInfoViewModel((DayWorkTypeModel) model.DayType.Type, model.DayType.Name),
             LeaveTypesWithUsers: model.LeaveTypesWithUsers?.Select(x =>
-                new AttendanceLeaveTypeWithUsers(AttendanceLeaveType.CreteFromModel(x.Type), x.Usernames, x.LeaveId)).ToArray(),
+                new AttendanceLeaveTypeWithUsers(AttendanceLeaveType.CreateFromModel(x.Type), x.Usernames, x.LeaveId)).ToArray(),
             Users: model.Users.Select(x =>
                 x == null ? null : new AttendanceUser(x.DisplayName, (int) x.AttendanceStatus, x.IsOverLimit, x.IsUnderLimit)).ToArray());
     }

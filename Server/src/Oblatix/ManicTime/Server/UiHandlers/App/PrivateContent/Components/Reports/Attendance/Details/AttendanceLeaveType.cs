@@ -4,7 +4,7 @@ namespace Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.Repo
 
 public record AttendanceLeaveType(int Id, string Name)
 {
-    public static AttendanceLeaveType CreteFromModel(LeaveType model) => new(model.Id, model.Name);
+    public static AttendanceLeaveType CreateFromModel(LeaveType model) => new(model.Id, model.Name);
 }
 
 public record AttendanceLeaveTypeWithUsers(AttendanceLeaveType Type, string[] Usernames, int LeaveId);
