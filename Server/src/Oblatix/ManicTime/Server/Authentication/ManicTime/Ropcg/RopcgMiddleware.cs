@@ -32,17 +32,17 @@ public class RopcgMiddleware
         if (!context.Request.Method.Equals("POST") || !context.Request.HasFormContentType)
         {
             await WriteResponseAsync(context, 400,
-                new RopcgResponse { Error = RopcgContants.Errors.InvalidRequest }, CancellationToken.None);
+                new RopcgResponse { Error = RopcgConstants.Errors.InvalidRequest }, CancellationToken.None);
 
             return;
         }
 
-        var grantType = (string)context.Request.Form[RopcgContants.Parameters.GrantType];
+        var grantType = (string)context.Request.Form[RopcgConstants.Parameters.GrantType];
 
-        if (grantType != RopcgContants.GrantTypes.Password)
+        if (grantType != RopcgConstants.GrantTypes.Password)
         {
             await WriteResponseAsync(context, 400,
-                new RopcgResponse { Error = RopcgContants.Errors.UnsupportedGrantType }, CancellationToken.None);
+                new RopcgResponse { Error = RopcgConstants.Errors.UnsupportedGrantType }, CancellationToken.None);
 
             return;
         }
@@ -53,7 +53,7 @@ public class RopcgMiddleware
         if (string.IsNullOrEmpty(username) || string.IsNullOrEmpty(password))
         {
             await WriteResponseAsync(context, 400,
-                new RopcgResponse { Error = RopcgContants.Errors.InvalidRequest }, CancellationToken.None);
+                new RopcgResponse { Error = RopcgConstants.Errors.InvalidRequest }, CancellationToken.None);
 
             return;
         }
@@ -64,7 +64,7 @@ public class RopcgMiddleware
         if (!isAuthenticated)
         {
             await WriteResponseAsync(context, 400,
-                new RopcgResponse { Error = RopcgContants.Errors.InvalidGrant }, CancellationToken.None);
+                new RopcgResponse { Error = RopcgConstants.Errors.InvalidGrant }, CancellationToken.None);
 
             return;
         }

@@ -173,7 +173,7 @@ public class SetupObsoleteController : Controller
             webSitesList);
         newDeploymentFile.Tracking.AllowOffTheRecord = allowUserOffTheRecord;
         newDeploymentFile.Tracking.AwayWhenInactiveFor = awayWhenInactiveFor;
-        ParseJsonTackingSchedule(newDeploymentFile, trackingScheduleEnabled, trackingScheduleWeekdays, trackingScheduleFrom,
+        ParseJsonTrackingSchedule(newDeploymentFile, trackingScheduleEnabled, trackingScheduleWeekdays, trackingScheduleFrom,
             trackingScheduleTo);
 
         if (licenseType == "license")
@@ -307,7 +307,7 @@ public class SetupObsoleteController : Controller
         return s?.SplitIntoLines(StringSplitOptions.RemoveEmptyEntries).Select(l => l.Trim()).ToArray();
     }
 
-    private void ParseJsonTackingSchedule(DeploymentFile.JsonDeploymentFile jsonDeploymentFile,
+    private void ParseJsonTrackingSchedule(DeploymentFile.JsonDeploymentFile jsonDeploymentFile,
         bool trackingScheduleEnabled, string[] trackingScheduleWeekdays, string trackingScheduleFrom,
         string trackingScheduleTo)
     {
