@@ -61,7 +61,7 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
                  typeof(AnnualLeaveDatabase), typeof(TimelineService), typeof(NotificationService), typeof(GlobalAppSettings),
                  typeof(UserContextAccessor), typeof(TimelineLockService), typeof(MultitenancySettings), typeof(WindowsUserFinder),
                  typeof(CategoryDatabase), typeof(TagCombinationListDatabase), typeof(TagCombinationsCache), typeof(DataProvider),
-                 typeof(DataProtectionIE), typeof(HarvestTagCombinationsUpdater), typeof(HarvestTagCombinationsScheduler)
+                 typeof(DataProtectionSecretProtector), typeof(HarvestTagCombinationsUpdater), typeof(HarvestTagCombinationsScheduler)
              })
         container.RegisterType(type).AsSelf().AsImplementedInterfaces().SingleInstance();
     foreach (var type in new[]
@@ -89,7 +89,7 @@ var app = builder.Build();
 // --protect=<text> prints the text protected as the Harvest settings' secrets are kept, and exits.
 if (app.Configuration["protect"] is { } secret)
 {
-    Console.WriteLine(app.Services.GetRequiredService<IE>().Protect(secret));
+    Console.WriteLine(app.Services.GetRequiredService<ISecretProtector>().Protect(secret));
     return;
 }
 ApplicationLog.Logger = app.Logger;

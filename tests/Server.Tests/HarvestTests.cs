@@ -26,14 +26,14 @@ public class HarvestFixture : ServerFixture
     public void WriteStub(params string[] projects) => File.WriteAllText(_stubFile,
         $$"""{"clientId":"cid","clientSecret":"cs","refreshToken":"rt","accountId":"7","projects":[{{string.Join(",", projects)}}]}""");
 
-    /// <summary>The Harvest settings as a user writes them, the secrets protected by the server's IE.</summary>
+    /// <summary>The Harvest settings as a user writes them, the secrets protected by the server's ISecretProtector.</summary>
     public async Task ConfigureAsync(bool withSecret = true)
     {
-        var ie = Get<IE>();
+        var secretProtector = Get<ISecretProtector>();
         var url = _stub.Urls.First();
         using var updater = await Get<GlobalAppSettings>().GetUpdaterForGlobalScopeAsync(default);
-        updater.Set("harvest.configuration", new { clientId = "cid", clientSecret = withSecret ? ie.Protect("cs") : null, idBaseUrl = url, apiBaseUrl = url });
-        updater.Set("harvest.adminUser", new { accountId = "7", refreshToken = ie.Protect("rt") });
+        updater.Set("harvest.configuration", new { clientId = "cid", clientSecret = withSecret ? secretProtector.Protect("cs") : null, idBaseUrl = url, apiBaseUrl = url });
+        updater.Set("harvest.adminUser", new { accountId = "7", refreshToken = secretProtector.Protect("rt") });
         updater.Set("harvest.settings", new { startingTags = new[] { "Harvest", "Client" } });
         updater.Set("multitenancy.enabled", false);
         await updater.CommitAsync(default);
@@ -145,7 +145,7 @@ public class HarvestTests(HarvestFixture server) : IClassFixture<HarvestFixture>
         }
         using (var own = await settings.GetUpdaterAsync(SettingsScopesFactory.Create(user.UserId), null, default))
         {
-            own.Set("harvest.adminUser", new { accountId = "7", refreshToken = server.Get<IE>().Protect("rt") });
+            own.Set("harvest.adminUser", new { accountId = "7", refreshToken = server.Get<ISecretProtector>().Protect("rt") });
             await own.CommitAsync(default);
         }
 

@@ -13,7 +13,7 @@ namespace ManicTime.Server.Plugins.Harvest.DataAccess;
 /// every page of the projects and of each project's task and user assignments. The base URLs, the
 /// OAuth client and the admin user come from the settings of the current scope.
 /// </summary>
-public class DataProvider(GlobalAppSettings appSettings, IE ie)
+public class DataProvider(GlobalAppSettings appSettings, ISecretProtector secretProtector)
 {
     private static readonly HttpClient Http = new();
     private static readonly JsonSerializerOptions SnakeCase = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
@@ -28,8 +28,8 @@ public class DataProvider(GlobalAppSettings appSettings, IE ie)
     private async Task<IReadOnlyList<HarvestProject>> GetProjectsAsync(DateTime? updatedSince, CancellationToken cancellationToken)
     {
         var snapshot = appSettings.GetSnapshot();
-        var configuration = snapshot.GetHarvestConfiguration(ie);
-        var adminUser = snapshot.GetHarvestAdminUser(ie);
+        var configuration = snapshot.GetHarvestConfiguration(secretProtector);
+        var adminUser = snapshot.GetHarvestAdminUser(secretProtector);
         var api = new Api(
             configuration.ApiBaseUrl.TrimEnd('/') + "/v2/",
             adminUser.AccountId,

@@ -18,7 +18,7 @@ public class HarvestTagCombinationsScheduler : IPluginScheduler
 {
     private readonly HarvestTagCombinationsUpdater _tagCombinationsUpdater;
     private readonly GlobalAppSettings _globalAppSettings;
-    private readonly IE _ie;
+    private readonly ISecretProtector _secretProtector;
     private readonly ILogger<HarvestTagCombinationsScheduler> _logger;
     private readonly AsyncTaskScheduler _taskScheduler;
 
@@ -26,12 +26,12 @@ public class HarvestTagCombinationsScheduler : IPluginScheduler
         HarvestTagCombinationsUpdater tagCombinationsUpdater,
         ILogger<HarvestTagCombinationsScheduler> logger,
         GlobalAppSettings globalAppSettings,
-        IE ie)
+        ISecretProtector secretProtector)
     {
         _tagCombinationsUpdater = tagCombinationsUpdater;
         _logger = logger;
         _globalAppSettings = globalAppSettings;
-        _ie = ie;
+        _secretProtector = secretProtector;
         _taskScheduler = new AsyncTaskScheduler(ProcessRequestsAsync);
     }
 
@@ -51,8 +51,8 @@ public class HarvestTagCombinationsScheduler : IPluginScheduler
     /// </summary>
     public void Start()
     {
-        var harvestSettings = _globalAppSettings.GetSnapshot().GetHarvestConfiguration(_ie);
-        if (harvestSettings?.ClientSecret == null)
+        var configuration = _globalAppSettings.GetSnapshot().GetHarvestConfiguration(_secretProtector);
+        if (configuration?.ClientSecret == null)
             return;
 
         Schedule(TimeSpan.FromMinutes(1));

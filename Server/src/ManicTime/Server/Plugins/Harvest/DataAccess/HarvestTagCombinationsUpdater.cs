@@ -31,7 +31,7 @@ public class HarvestTagCombinationsUpdater
     private readonly IUserDatabase _userDatabase;
     private readonly IUserContextScopeFactory _userContextScopeFactory;
     private readonly UserContextFactory _userContextFactory;
-    private readonly IE _ie;
+    private readonly ISecretProtector _secretProtector;
 
     private readonly TagCombinationsCache _tagCombinationsCache;
     private readonly ITagCombinationStore _tagCombinationStore;
@@ -47,7 +47,7 @@ public class HarvestTagCombinationsUpdater
         IUserDatabase userDatabase,
         IUserContextScopeFactory userContextScopeFactory,
         UserContextFactory userContextFactory,
-        IE ie,
+        ISecretProtector secretProtector,
         TagCombinationsCache tagCombinationsCache,
         ITagCombinationStore tagCombinationStore,
         IUserAccessor userAccessor,
@@ -59,7 +59,7 @@ public class HarvestTagCombinationsUpdater
         _userDatabase = userDatabase;
         _userContextScopeFactory = userContextScopeFactory;
         _userContextFactory = userContextFactory;
-        _ie = ie;
+        _secretProtector = secretProtector;
         _tagCombinationsCache = tagCombinationsCache;
         _tagCombinationStore = tagCombinationStore;
         _userAccessor = userAccessor;
@@ -152,8 +152,8 @@ public class HarvestTagCombinationsUpdater
                     using (_userContextScopeFactory.Create(userContext))
                     {
                         var mainSettings = _appSettings.GetSnapshot(SettingsScopesFactory.Create(user.Key));
-                        var harvestSettings = mainSettings.GetHarvestAdminUser(_ie);
-                        if (harvestSettings?.RefreshToken == null)
+                        var adminUser = mainSettings.GetHarvestAdminUser(_secretProtector);
+                        if (adminUser?.RefreshToken == null)
                             continue;
                         // Runs inside the using block, so the scope is still active during the
                         // store and cache calls.
@@ -164,8 +164,8 @@ public class HarvestTagCombinationsUpdater
             else
             {
                 var mainSettings = _appSettings.GetSnapshot();
-                var harvestSettings = mainSettings.GetHarvestAdminUser(_ie);
-                if (harvestSettings?.RefreshToken == null)
+                var adminUser = mainSettings.GetHarvestAdminUser(_secretProtector);
+                if (adminUser?.RefreshToken == null)
                     return;
                 await UpdateTagCombinations(cancellationToken).ConfigureAwait(false);
             }

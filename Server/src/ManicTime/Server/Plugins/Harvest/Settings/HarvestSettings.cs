@@ -2,7 +2,7 @@ namespace ManicTime.Server.Plugins.Harvest.Settings;
 
 /// <summary>
 /// The plug-in's OAuth client at Harvest (setting harvest.configuration) and the base URLs of
-/// Harvest's identity service (token) and API; ClientSecret is stored protected by IE.
+/// Harvest's identity service (token) and API; ClientSecret is stored protected by ISecretProtector.
 /// </summary>
 public record HarvestConfiguration
 {
@@ -14,7 +14,7 @@ public record HarvestConfiguration
 
 /// <summary>
 /// The Harvest account and the refresh token of an admin user of it (setting harvest.adminUser);
-/// RefreshToken is stored protected by IE.
+/// RefreshToken is stored protected by ISecretProtector.
 /// </summary>
 public record HarvestAdminUser
 {

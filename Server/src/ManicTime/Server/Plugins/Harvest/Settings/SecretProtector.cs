@@ -3,15 +3,15 @@ using Microsoft.AspNetCore.DataProtection;
 namespace ManicTime.Server.Plugins.Harvest.Settings;
 
 /// <summary>Protects the secrets the Harvest settings hold, and unprotects them to use them.</summary>
-public interface IE
+public interface ISecretProtector
 {
     string Protect(string plainText);
 
     string Unprotect(string protectedText);
 }
 
-/// <summary>IE over ASP.NET Core data protection, whose key ring the server keeps.</summary>
-public class DataProtectionIE(IDataProtectionProvider dataProtectionProvider) : IE
+/// <summary>ISecretProtector over ASP.NET Core data protection, whose key ring the server keeps.</summary>
+public class DataProtectionSecretProtector(IDataProtectionProvider dataProtectionProvider) : ISecretProtector
 {
     private readonly IDataProtector _protector = dataProtectionProvider.CreateProtector("ManicTime.Server.Plugins.Harvest");
 
