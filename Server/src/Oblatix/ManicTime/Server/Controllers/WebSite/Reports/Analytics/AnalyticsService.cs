@@ -26,8 +26,6 @@ public partial class AnalyticsService(
     /// <summary>Comma-separated hours 0-23; null when empty (every hour).</summary>
     public static int[] ParseHoursOfDay(string hoursOfDay) => ParseNumbers(hoursOfDay);
 
-    public static int[] ParseHoursOfDays(string hoursOfDay) => ParseHoursOfDay(hoursOfDay);
-
     private static int[] ParseNumbers(string value)
     {
         var numbers = (value ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(int.Parse).ToArray();

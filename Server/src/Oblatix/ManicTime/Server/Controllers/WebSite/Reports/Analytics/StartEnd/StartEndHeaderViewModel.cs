@@ -50,12 +50,12 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.StartEn
                 AverageStartTime = groupAggregated
                     .Any()
                     ? (int?)groupAggregated
-                        .Average(x => (long?)x.Value.AverageStartTime(c => c.DayInterval?.Start, dayStartShift)?.ToTimeSpanSeconds())
+                        .Average(x => x.Value.AverageStartTime(c => c.DayInterval?.Start, dayStartShift)?.ToTimeSpanSeconds())
                     : (int?)null,
                 AverageEndTime = groupAggregated
                         .Any()
                     ? (int?)groupAggregated
-                        .Average(x => (long?)x.Value.AverageEndTime(c => c.DayInterval?.End, dayStartShift)?.ToTimeSpanSeconds())
+                        .Average(x => x.Value.AverageEndTime(c => c.DayInterval?.End, dayStartShift)?.ToTimeSpanSeconds())
                     : (int?)null,
                 AverageDuration = groupAggregated
                         .Any()
@@ -100,9 +100,9 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.StartEn
                     viewModel.TotalEarlyLeave = workingDays.Any()
                         ? (int?)workingDays.Count(
                             wd => wd.DayInterval != null &&
-                                  (int)(long)wd.DayInterval.End.EndTimeToElapsedSinceDayStart(dayStartShift)
+                                  (int)wd.DayInterval.End.EndTimeToElapsedSinceDayStart(dayStartShift)
                                     < userRequiredFromTo.Item2
-                                  - (long)dayStartShift.DayStartTime().ToTimeSpanSeconds())
+                                  - dayStartShift.DayStartTime().ToTimeSpanSeconds())
                         : (int?)null;
 
                     // A day counts as late only when its start, as elapsed seconds since the
@@ -111,9 +111,9 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.StartEn
                     viewModel.TotalLateForWork = workingDays.Any()
                         ? (int?)workingDays.Count(
                             wd => wd.DayInterval != null &&
-                                  (int)(long)wd.DayInterval.Start.StartTimeToElapsedSinceDayStart(dayStartShift)
+                                  (int)wd.DayInterval.Start.StartTimeToElapsedSinceDayStart(dayStartShift)
                                     > userRequiredFromTo.Item1
-                                  - (long)dayStartShift.DayStartTime().ToTimeSpanSeconds())
+                                  - dayStartShift.DayStartTime().ToTimeSpanSeconds())
                         : (int?)null;
 
                     viewModel.TotalEarlyLeaveOk = viewModel.TotalEarlyLeave == null || viewModel.TotalEarlyLeave <= 0;

@@ -31,7 +31,7 @@ public class GetAttendanceReportsRequestHandler : IRequestHandler<GetAttendanceR
                 request.UserIds,
                 (Shared.Reporting.ReportQueries.GroupByUnit) request.GroupBy,
                 AnalyticsService.ParseDaysOfWeek(request.DaysOfWeek),
-                AnalyticsService.ParseHoursOfDays(request.HoursOfDay),
+                AnalyticsService.ParseHoursOfDay(request.HoursOfDay),
                 request.Today,
                 _userAccessor.User.UserId,
                 cancellationToken);

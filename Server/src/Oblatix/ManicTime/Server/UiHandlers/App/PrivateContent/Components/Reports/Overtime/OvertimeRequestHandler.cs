@@ -58,7 +58,7 @@ public class OvertimeRequestHandler(
             to: request.To,
             teamId: request.TeamId,
             userIds: request.UserIds,
-            grouping: (GroupByUnit)(request.GroupBy ?? 0),
+            grouping: (GroupByUnit?)request.GroupBy ?? GroupByUnit.User,
             daysOfWeek: AnalyticsService.ParseDaysOfWeek(request.DaysOfWeek),
             today: request.Today, 
             cancellationToken: cancellationToken);

@@ -22,7 +22,7 @@ public class GetProductivityScoreForUsersRequestHandler : IRequestHandler<GetPro
 
         async Task<Shared.Reporting.ReportQueries.TopGroupUsers.TopGroupUserViewModel[]> GetReportDataForServerFolder(string serverFolderName)
         {
-            var command = await _productivityReportService.GetCategoriesByGroups(
+            return await _productivityReportService.GetCategoriesByGroups(
                 categoryName: serverFolderName,
                 maxResultCount: null,
                 from: request.From,
@@ -33,8 +33,6 @@ public class GetProductivityScoreForUsersRequestHandler : IRequestHandler<GetPro
                 daysOfWeek: request.DaysOfWeek,
                 hoursOfDay: request.HoursOfDay,
                 cancellationToken: cancellationToken);
-
-            return command;
         }
     }
 

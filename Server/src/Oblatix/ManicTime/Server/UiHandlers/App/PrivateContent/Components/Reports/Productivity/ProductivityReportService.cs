@@ -77,7 +77,7 @@ public class ProductivityReportService
         var commonQuery = await _analyticsService.CreateReportQueryAsync(groupType, teamId, userIds, cancellationToken);
         // GroupBy arrives as a plain int and is cast to GroupByUnit unchecked, and the day and
         // hour filter strings are parsed here.
-        var command = await _topGroupUsersReports.GetAsync(new GetTopGroupUsersQuery(
+        return await _topGroupUsersReports.GetAsync(new GetTopGroupUsersQuery(
             from.ToDate(),
             to.ToDate(),
             AnalyticsService.ParseDaysOfWeek(daysOfWeek),
@@ -87,6 +87,5 @@ public class ProductivityReportService
             maxResultCount,
             commonQuery
         ), cancellationToken);
-        return command;
     }
 }

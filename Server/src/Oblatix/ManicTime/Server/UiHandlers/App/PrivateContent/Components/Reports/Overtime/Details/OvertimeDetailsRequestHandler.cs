@@ -27,14 +27,14 @@ public class OvertimeDetailsRequestHandler : IRequestHandler<OvertimeDetailsRequ
     public async Task<OvertimeDetailsResponse> Handle(OvertimeDetailsRequest request,
         CancellationToken cancellationToken)
     {
-        // A missing GroupBy falls back to 0 cast to GroupByUnit, and the raw DaysOfWeek string
+        // A missing GroupBy falls back to GroupByUnit.User, and the raw DaysOfWeek string
         // goes through AnalyticsService.ParseDaysOfWeek.
         var overtimeDetails = await _overtimeControllerService.GetOvertimeDetailsAsync(
             request.From,
             request.To,
             request.TeamId,
             request.UserIds,
-            (GroupByUnit)(request.GroupBy ?? 0),
+            (GroupByUnit?)request.GroupBy ?? GroupByUnit.User,
             AnalyticsService.ParseDaysOfWeek(request.DaysOfWeek),
             request.Today,
             cancellationToken);

@@ -43,11 +43,11 @@ public class StartEndReportDetailsRequestHandler : IRequestHandler<StartEndRepor
 
         // GroupByUnit.Total asks for one total group. Single() throws if the result holds no group
         // or more than one, so that case is never returned silently.
-        var x = details.Values.Single();
+        var group = details.Values.Single();
 
         // Items map one to one into UI rows, with the day type converted to the UI model and
         // keeping its name. The header comes from the same group.
-        return new StartEndReportDetailsResponse(x.Items
+        return new StartEndReportDetailsResponse(group.Items
             .Select(x => new StartEndReportDetailItem(
                 x.Date,
                 new DayWorkTypeInfoViewModel(x.DayType.Type.ToDayWorkTypeModel(), x.DayType.Name),
@@ -60,6 +60,6 @@ public class StartEndReportDetailsRequestHandler : IRequestHandler<StartEndRepor
                 x.ExpectedStartTime,
                 x.ExpectedEndTime))
             .ToArray(),
-            StartEndReportDetailsHeader.CreateFromResult(x.Header));
+            StartEndReportDetailsHeader.CreateFromResult(group.Header));
     }
 }
