@@ -21,7 +21,7 @@ namespace Oblatix.ManicTime.Server
 
         public async Task<string> CreateTimelineErrorMessageAsync(Exception ex, string timelineKey, CancellationToken cancellationToken)
         {
-            var timelineErrorMessage = await CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+            var timelineErrorMessage = await GetTimelineDescriptionAsync(timelineKey, cancellationToken).ConfigureAwait(false);
             if (timelineErrorMessage == null)
             {
                 return $"Error on timeline {timelineKey}. {ex}";
@@ -30,7 +30,7 @@ namespace Oblatix.ManicTime.Server
             return $"Error on timeline {timelineErrorMessage.Item1}, {timelineErrorMessage.Item2}, {timelineErrorMessage.Item3}, {timelineErrorMessage.Item4}. {ex}";
         }
 
-        private async Task<Tuple<string, string, string, string>?> CreateTimelineAsync(string timelineKey, CancellationToken cancellationToken)
+        private async Task<Tuple<string, string, string, string>?> GetTimelineDescriptionAsync(string timelineKey, CancellationToken cancellationToken)
         {
             try
             {

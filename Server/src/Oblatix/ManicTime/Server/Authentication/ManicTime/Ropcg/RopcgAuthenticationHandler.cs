@@ -97,6 +97,6 @@ public class RopcgAuthenticationHandler : AuthenticationHandler<RopcgAuthenticat
             ServerAuthenticationSchemes.OAuth
         );
 
-        return await Task.FromResult(ticket);
+        return ticket;
     }
 }

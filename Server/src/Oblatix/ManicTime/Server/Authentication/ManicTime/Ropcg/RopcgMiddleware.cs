@@ -115,8 +115,6 @@ public class RopcgMiddleware
             return (false, null);
         }
 
-        var tokenWithoutHash = TripleDesCipher.Decrypt(user.Token);
-
-        return (true, tokenWithoutHash);
+        return (true, TripleDesCipher.Decrypt(user.Token));
     }
 }

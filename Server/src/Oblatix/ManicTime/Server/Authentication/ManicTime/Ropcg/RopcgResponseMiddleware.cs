@@ -32,7 +32,7 @@ public class RopcgResponseMiddleware(RequestDelegate next)
                     Links = new[]
                     {
                         V3Link.Create("manictime/token", uris.Token())
-                    }.ToArray()
+                    }
                 };
 
                 var jsonOutputFormatter = options.Value.OutputFormatters
@@ -53,7 +53,7 @@ public class RopcgResponseMiddleware(RequestDelegate next)
                     .Select(a => a.Trim());
 
                 var mediaType = jsonOutputFormatter.SupportedMediaTypes
-                    .FirstOrDefault(a => mediaTypes.Any(smt => smt.Equals(a, StringComparison.OrdinalIgnoreCase)));
+                    .FirstOrDefault(supported => mediaTypes.Any(accepted => accepted.Equals(supported, StringComparison.OrdinalIgnoreCase)));
 
                 if (mediaType != null)
                 {
