@@ -74,10 +74,10 @@ namespace Oblatix.ManicTime.Server.Users
 			var users = await _userDatabase.GetAsync ( UserDatabaseQuery.All, cancellationToken ).ConfigureAwait (false);
 			// A reset with no recorded date counts as expired at once; otherwise it expires once
 			// more than one full day has passed, so a reset made 23 hours ago is kept.
-			var passwordsResetedUsers = users.Where ( a => a.PasswordResetSecret != null && ( !a.PasswordResetDate.HasValue || DateTime.Now.Subtract ( a.PasswordResetDate.Value ).TotalDays > 1 ) );
-			foreach ( var passwordResetedUser in passwordsResetedUsers )
+			var usersWithExpiredReset = users.Where ( a => a.PasswordResetSecret != null && ( !a.PasswordResetDate.HasValue || DateTime.Now.Subtract ( a.PasswordResetDate.Value ).TotalDays > 1 ) );
+			foreach ( var user in usersWithExpiredReset )
 			{
-				await _userDatabase.SaveAsync ( passwordResetedUser.RemoveResetPassword(), cancellationToken ).ConfigureAwait(false);
+				await _userDatabase.SaveAsync ( user.RemoveResetPassword(), cancellationToken ).ConfigureAwait(false);
 			}
 		}
 

@@ -66,7 +66,7 @@ namespace Oblatix.ManicTime.Server.Users
             var isLicenseLimitAvailable =
                 await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
 
-            var sUser = ServerUser.CreateNew(
+            var newUser = ServerUser.CreateNew(
                 "ManicTime", 
                 userToCreate.UserKey,
                 userToCreate.Username,
@@ -74,16 +74,14 @@ namespace Oblatix.ManicTime.Server.Users
                 default(string), 
                 default(string), 
                 default(string),
-                lockSecret, 1, 
+                lockSecret, EmployeeStatus.Active, 
                 default(string));
 
             if (!isLicenseLimitAvailable)
-                sUser = sUser.Archive();
+                newUser = newUser.Archive();
 
-            var userCreated = await _userDatabase.SaveAsync(sUser, cancellationToken)
+            return await _userDatabase.SaveAsync(newUser, cancellationToken)
                 .ConfigureAwait(false);
-
-            return userCreated;
         }
 
         public async Task<ServerUser?> DeactivateUserAsync(ServerUser serverUser, CancellationToken cancellationToken)
@@ -96,9 +94,7 @@ namespace Oblatix.ManicTime.Server.Users
             }
 
             var userDeactivated = user.Deactivate();
-            var userSaved = await _userDatabase.SaveAsync(userDeactivated, cancellationToken).ConfigureAwait(false);
-
-            return userSaved;
+            return await _userDatabase.SaveAsync(userDeactivated, cancellationToken).ConfigureAwait(false);
         }
     }
 }

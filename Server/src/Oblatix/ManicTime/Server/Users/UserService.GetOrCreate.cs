@@ -20,10 +20,10 @@ public partial class UserService : IUserService
         using var __ = await _getOrCreateUserLock.LockAsync(
             UserTypeAndKey.Format(userSource.UserType, userSource.UserKey), cancellationToken).ConfigureAwait(false);
 
-        var sameUserSource = await _userDatabase.GetAsync(
+        var sameUsers = await _userDatabase.GetAsync(
             UserDatabaseQuery.All.WithUserTypeAndKey(userSource.UserType, userSource.UserKey), cancellationToken).ConfigureAwait(false);
         // SingleOrDefault throws if more than one record shares a type and key.
-        var sameUser = sameUserSource.SingleOrDefault();
+        var sameUser = sameUsers.SingleOrDefault();
         if (sameUser == null)
         {
             // This is an exact type match, so subclasses of ManicTimeUser still fall through to

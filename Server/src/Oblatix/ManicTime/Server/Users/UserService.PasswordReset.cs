@@ -69,17 +69,17 @@ namespace Oblatix.ManicTime.Server.Users
 			using var profilerTask = Profiler.Task(nameof(UserService) + "." + nameof(RenameDuplicateUsernames));
 
 			var users = await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false);
-			var groups = users.Where(user => user.Visible).GroupBy(user => user.Username, StringComparer.OrdinalIgnoreCase).ToDictionary(user => user.Key, user => user.ToArray());
+			var groups = users.Where(user => user.Visible).GroupBy(user => user.Username, StringComparer.OrdinalIgnoreCase).ToDictionary(group => group.Key, group => group.ToArray());
 			var duplicates = groups.Where(kv => kv.Value.Length > 1);
 
 			foreach (var group in duplicates)
 			{
-				var shouldHaveVisibleUsername = _globalAppSettings.GetSnapshot().AuthenticationType() == "Windows"
+				var windowsUser = _globalAppSettings.GetSnapshot().AuthenticationType() == "Windows"
 					? _windowsUserFinder.Find(group.Key)
 					: null;
 				var activeUser =
-					shouldHaveVisibleUsername != null
-					? group.Value.SingleOrDefault(user => user.GetWindowsUser() == shouldHaveVisibleUsername) ?? group.Value.First()
+					windowsUser != null
+					? group.Value.SingleOrDefault(user => user.GetWindowsUser() == windowsUser) ?? group.Value.First()
 					: group.Value.First();
 				var counter = 0;
 

@@ -32,10 +32,10 @@ public record ServerUser : IUserSource
 
     public static ServerUser CreateNew(string userType, string userKey, string username, string name,
         string password = null, string token = null, string cookieSecret = null, string lockSecret = null,
-        int status = (int)EmployeeStatus.Active, string passwordResetSecret = null) => new()
+        EmployeeStatus status = EmployeeStatus.Active, string passwordResetSecret = null) => new()
     {
         UserType = userType, UserKey = userKey, Username = username, Name = name, Password = password, Token = token,
-        CookieSecret = cookieSecret, LockSecret = lockSecret, Status = (EmployeeStatus)status, PasswordResetSecret = passwordResetSecret
+        CookieSecret = cookieSecret, LockSecret = lockSecret, Status = status, PasswordResetSecret = passwordResetSecret
     };
 
     public ServerUser Update(string username, string name, string userKey) => this with { Username = username, Name = name, UserKey = userKey };
