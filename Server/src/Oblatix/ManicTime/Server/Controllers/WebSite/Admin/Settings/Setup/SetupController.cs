@@ -77,10 +77,10 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
 
 				if (!updateClientPassword)
 				{
-					var deploymentFileDto = globalAppSettingsSnapshot.GetDeploymentFile();
-					deploymentFileDto.AssertIsObsoleteDeploymentFile(false);
+					var deploymentFile = globalAppSettingsSnapshot.GetDeploymentFile();
+					deploymentFile.AssertIsObsoleteDeploymentFile(false);
 					// use value stored in database when the password is not being updated
-					clientPassword = deploymentFileDto?.Server?.Password;
+					clientPassword = deploymentFile?.Server?.Password;
 				}
 
 				return CheckWindowsUser(segments[0], segments[1], clientPassword) ? ClientValidStatus.Success : ClientValidStatus.Invalid;

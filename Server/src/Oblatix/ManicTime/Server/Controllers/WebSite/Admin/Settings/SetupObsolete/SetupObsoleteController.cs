@@ -43,8 +43,7 @@ public class SetupObsoleteController : Controller
         }
 
         DeploymentFileHelper.StripPasswordsFromJson(deploymentFile, true);
-        var manicTimeSettings = DeploymentFile.JsonDeploymentFile.CreateManicTimeSettingsFromJson(deploymentFile);
-        return manicTimeSettings;
+        return DeploymentFile.JsonDeploymentFile.CreateManicTimeSettingsFromJson(deploymentFile);
     }
 
     [Authorize]
@@ -144,7 +143,6 @@ public class SetupObsoleteController : Controller
         bool updatePassword)
     {
         _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
-        var manicTimeSettings = new ManicTimeSettings();
         var newDeploymentFile = new DeploymentFile.JsonDeploymentFile();
 
         if (dataFolderOption == "custom")
@@ -191,8 +189,6 @@ public class SetupObsoleteController : Controller
             newDeploymentFile.Licensing.License = "trial";
         }
 
-        manicTimeSettings.Upgrade = new Oblatix.ManicTime.Shared.UserSettings.Dto.ManicTimeSettingsUpgrade()
-        { Check = checkForNewVersion };
         newDeploymentFile.AutomaticVersionCheck.Enabled = checkForNewVersion;
 
         if (!string.IsNullOrEmpty(serverUrl?.Trim()))
@@ -247,9 +243,8 @@ public class SetupObsoleteController : Controller
         DeploymentFile.JsonDeploymentFile savedDeploymentFile = await SaveSetupSettingsJsonAsync(
             newDeploymentFile, updatePassword, updateClientPassword, CancellationToken.None);
 
-        var restoredDeploymentFile = savedDeploymentFile;
         var manicTimeSettingsXml = new MemoryXmlSerializer<ManicTimeSettings>()
-            .Serialize(DeploymentFile.JsonDeploymentFile.CreateManicTimeSettingsFromJson(restoredDeploymentFile), false,
+            .Serialize(DeploymentFile.JsonDeploymentFile.CreateManicTimeSettingsFromJson(savedDeploymentFile), false,
                 true, true);
 
         var manicTimeMemoryStream = new MemoryStream(new UTF8Encoding(true).GetBytes(manicTimeSettingsXml));

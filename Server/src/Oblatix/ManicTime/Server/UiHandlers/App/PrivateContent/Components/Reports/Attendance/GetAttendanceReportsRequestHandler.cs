@@ -24,7 +24,7 @@ public class GetAttendanceReportsRequestHandler : IRequestHandler<GetAttendanceR
         // The GroupBy cast keeps the numeric value, so request values must line up with
         // GroupByUnit. Days of week and hours arrive as strings and are parsed here. The user id
         // comes from the current user, not the request.
-        var attendanceAndLeaveAsync = await _attendanceControllerService
+        var attendanceAndLeave = await _attendanceControllerService
             .GetAttendanceAndLeaveAsync(request.From,
                 request.To,
                 request.TeamId,
@@ -38,7 +38,7 @@ public class GetAttendanceReportsRequestHandler : IRequestHandler<GetAttendanceR
 
         // Items keep the service's order one to one. Header totals are passed through as computed
         // by the service.
-        return new GetAttendanceReportResponse(attendanceAndLeaveAsync
+        return new GetAttendanceReportResponse(attendanceAndLeave
                 .Items
                 .Select(x =>
                     new AttendanceReportItem(x.GroupId,
@@ -49,11 +49,11 @@ public class GetAttendanceReportsRequestHandler : IRequestHandler<GetAttendanceR
                         x.LeaveWorkdaysCount,
                         x.TotalWorkdayCount))
                 .ToArray(),
-            new AttendanceReportHeader(attendanceAndLeaveAsync.Header.TotalWorkdays,
-                attendanceAndLeaveAsync.Header.TotalActiveWorkdays,
-                attendanceAndLeaveAsync.Header.TotalAbsentWorkdays,
-                attendanceAndLeaveAsync.Header.TotalActiveWorkFreeDays,
-                attendanceAndLeaveAsync.Header.TotalLeaveDays,
-                attendanceAndLeaveAsync.Header.PercentWorkdaysWorked));
+            new AttendanceReportHeader(attendanceAndLeave.Header.TotalWorkdays,
+                attendanceAndLeave.Header.TotalActiveWorkdays,
+                attendanceAndLeave.Header.TotalAbsentWorkdays,
+                attendanceAndLeave.Header.TotalActiveWorkFreeDays,
+                attendanceAndLeave.Header.TotalLeaveDays,
+                attendanceAndLeave.Header.PercentWorkdaysWorked));
     }
 }
